@@ -1,0 +1,27 @@
+using BoDi;
+using TechTalk.SpecFlow;
+using TechTalk.SpecRun.Common;
+using TechTalk.SpecFlow.UnitTestProvider;
+
+namespace TechTalk.SpecRun.SpecFlowPlugin.Runtime
+{
+    public class SpecRunRuntimeProvider : IUnitTestRuntimeProvider
+    {
+        public void TestPending(string message)
+        {
+            SpecRunner.TestPending(message);
+        }
+
+        public void TestInconclusive(string message)
+        {
+            SpecRunner.TestInconclusive(message);
+        }
+
+        public void TestIgnore(string message)
+        {
+            SpecRunner.TestIgnored(message);
+        }
+
+        public bool DelayedFixtureTearDown => false;
+    }
+}
