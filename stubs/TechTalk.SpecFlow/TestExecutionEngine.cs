@@ -249,11 +249,11 @@ namespace TechTalk.SpecFlow.Infrastructure
             contextManager.StepContext = new StepContext(stepInfo);
             testTracer.TraceStep(keyword + text);
             if (scenarioContext.ScenarioExecutionStatus == ScenarioExecutionStatus.OK)
-                ExecuteStep(stepInfo, multilineTextArg, tableArg);
+                ExecuteStep(stepInfo);
             OnStepEnd();
         }
 
-        private void ExecuteStep(StepInfo stepInfo, string multilineTextArg, Table tableArg)
+        private void ExecuteStep(StepInfo stepInfo)
         {
             var scenarioContext = contextManager.ScenarioContext;
             var stepBinding = bindingRegistry.GetStepDefinitions().FirstOrDefault(binding => binding.StepDefinitionType == stepInfo.StepDefinitionType && binding.Regex.IsMatch(stepInfo.Text));
@@ -267,7 +267,7 @@ namespace TechTalk.SpecFlow.Infrastructure
             var method = stepBinding.Method.MethodInfo;
             var culture = contextManager.FeatureContext.BindingCulture;
             var arguments = stepBinding.Regex.Match(stepInfo.Text).Groups.Cast<Group>().Skip(1).Select(group => (object)group.Value)
-                .Concat(new object[] { multilineTextArg, tableArg }.Where(argument => argument != null))
+                .Concat(new object[] { stepInfo.MultilineText, stepInfo.Table }.Where(argument => argument != null))
                 .Zip(method.GetParameters(), (argument, parameter) => argument is string value ? Convert.ChangeType(value, parameter.ParameterType, culture) : argument)
                 .ToArray();
             var call = $"{method.DeclaringType.Name}.{method.Name}({string.Join(", ", arguments)})";
