@@ -72,8 +72,8 @@ namespace Example
             container.RegisterTypeAs<NUnitGenerator, IUnitTestGeneratorProvider>("NUnit");
             var unitTestProviderConfiguration = container.Resolve<UnitTestProviderConfiguration>();
             var generatorPluginEvents = new GeneratorPluginEvents();
-            new SpecFlowGeneratorPlugin().Initialize(generatorPluginEvents, new GeneratorPluginParameters(), unitTestProviderConfiguration);
             ApplyConfiguredProvider(unitTestProviderConfiguration);
+            new SpecFlowGeneratorPlugin().Initialize(generatorPluginEvents, new GeneratorPluginParameters(), unitTestProviderConfiguration);
             generatorPluginEvents.RaiseRegisterDependencies(container);
             generatorPluginEvents.RaiseCustomizeDependencies(container);
             return container;
@@ -97,8 +97,8 @@ namespace Example
             var unitTestProviderConfiguration = new UnitTestProviderConfiguration();
             globalContainer.RegisterInstanceAs(specFlowConfiguration);
             globalContainer.RegisterInstanceAs(unitTestProviderConfiguration);
-            new SpecFlowRuntimePlugin().Initialize(runtimePluginEvents, new RuntimePluginParameters(), unitTestProviderConfiguration);
             ApplyConfiguredProvider(unitTestProviderConfiguration);
+            new SpecFlowRuntimePlugin().Initialize(runtimePluginEvents, new RuntimePluginParameters(), unitTestProviderConfiguration);
             runtimePluginEvents.RaiseRegisterGlobalDependencies(globalContainer);
             runtimePluginEvents.RaiseCustomizeGlobalDependencies(globalContainer, specFlowConfiguration);
             globalContainer.RegisterInstanceAs(globalContainer.Resolve<IUnitTestRuntimeProvider>(unitTestProviderConfiguration.UnitTestProvider));

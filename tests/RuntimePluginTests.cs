@@ -147,7 +147,9 @@ namespace Tests
         [Fact]
         public void CombinedProviderRunsThroughTheRunnersRuntimeProvider()
         {
-            Assert.IsType<SpecRunRuntimeProvider>(CreateTestThreadContainer(null, "SpecRun+NUnit").Resolve<IUnitTestRuntimeProvider>());
+            var container = CreateTestThreadContainer(null, "SpecRun+NUnit");
+            Assert.Equal("SpecRun+NUnit", container.Resolve<UnitTestProviderConfiguration>().UnitTestProvider);
+            Assert.IsType<SpecRunRuntimeProvider>(container.Resolve<IUnitTestRuntimeProvider>());
 
             var output = Run(new ConsoleSpecRunner(), provider: "SpecRun+NUnit");
 

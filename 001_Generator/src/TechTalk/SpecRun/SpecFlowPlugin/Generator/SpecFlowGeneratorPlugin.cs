@@ -25,8 +25,11 @@ namespace TechTalk.SpecRun.SpecFlowPlugin.Generator
         public void Initialize(GeneratorPluginEvents generatorPluginEvents, GeneratorPluginParameters generatorPluginParameters, UnitTestProviderConfiguration unitTestProviderConfiguration)
         {
             // Forces the SpecRun provider before the dependency events fire, so later lookups by
-            // provider name find SpecRun registrations.
-            unitTestProviderConfiguration.UseUnitTestProvider(SpecRunUnitTestProviderName);
+            // provider name find SpecRun registrations; a configured "SpecRun+X" provider is kept.
+            if (unitTestProviderConfiguration.UnitTestProvider?.StartsWith(SpecRunUnitTestProviderName + "+") != true)
+            {
+                unitTestProviderConfiguration.UseUnitTestProvider(SpecRunUnitTestProviderName);
+            }
             _unitTestProviderConfiguration = unitTestProviderConfiguration;
 
             generatorPluginEvents.CustomizeDependencies += GeneratorPluginEventsOnCustomizeDependencies;

@@ -18,7 +18,10 @@ namespace TechTalk.SpecRun.SpecFlowPlugin.Runtime
 
         public void Initialize(RuntimePluginEvents runtimePluginEvents, RuntimePluginParameters runtimePluginParameters, UnitTestProviderConfiguration unitTestProviderConfiguration)
         {
-            unitTestProviderConfiguration.UseUnitTestProvider(SpecRunUnitTestProviderName);
+            if (unitTestProviderConfiguration.UnitTestProvider?.StartsWith(SpecRunUnitTestProviderName + "+") != true)
+            {
+                unitTestProviderConfiguration.UseUnitTestProvider(SpecRunUnitTestProviderName);
+            }
             _unitTestProviderConfiguration = unitTestProviderConfiguration;
 
             var connector = new SpecFlowRunnerConnector();
