@@ -65,21 +65,21 @@ namespace TechTalk.SpecRun.SpecFlowPlugin.Generator
         public CodeNamespace GenerateUnitTestFixture(SpecFlowDocument specFlowDocument, string testClassName, string targetNamespace)
         {
             CodeNamespace outputCodeNamespace = null;
-            string offsetName = null;
+            string firstClassName = null;
             // The first generator's output is the base; later ones only contribute their types.
             foreach (var featureGenerator in featureGenerators)
             {
                 // Later classes are named after the first class plus the dots-stripped label, e.g.
                 // "MyFeature" and "Spec.Run" give "MyFeature_SpecRun", so names do not collide.
-                if (offsetName != null)
-                    testClassName = offsetName + "_" + featureGenerator.Key.Replace(".", "");
+                if (firstClassName != null)
+                    testClassName = firstClassName + "_" + featureGenerator.Key.Replace(".", "");
                 var generatorOutput = featureGenerator.Value.GenerateUnitTestFixture(specFlowDocument, testClassName, targetNamespace);
                 if (outputCodeNamespace == null)
                 {
                     outputCodeNamespace = generatorOutput;
                     // Assumes the first output holds at least one type declaration; First throws
                     // otherwise.
-                    offsetName = outputCodeNamespace.Types.OfType<CodeTypeDeclaration>().First().Name;
+                    firstClassName = outputCodeNamespace.Types.OfType<CodeTypeDeclaration>().First().Name;
                 }
                 else
                 {

@@ -54,10 +54,10 @@ namespace TechTalk.SpecRun.SpecFlowPlugin.Generator
             // For every supported extra provider, registers both the combined "SpecRun+X"
             // generator key and a feature generator keyed by X, which the multi provider resolves
             // by label.
-            foreach(var additionalUnitTestProviders in SupportedAdditionalUnitTestProviders.List)
+            foreach(var additionalUnitTestProvider in SupportedAdditionalUnitTestProviders.List)
             {
-                objectContainer.RegisterTypeAs<SpecRunGenerator, IUnitTestGeneratorProvider>(SpecRunUnitTestProviderName + "+" + additionalUnitTestProviders);
-                objectContainer.RegisterTypeAs<UnitTestProviderSpecificFeatureGenerator, UnitTestProviderSpecificFeatureGenerator>(additionalUnitTestProviders);
+                objectContainer.RegisterTypeAs<SpecRunGenerator, IUnitTestGeneratorProvider>(SpecRunUnitTestProviderName + "+" + additionalUnitTestProvider);
+                objectContainer.RegisterTypeAs<UnitTestProviderSpecificFeatureGenerator, UnitTestProviderSpecificFeatureGenerator>(additionalUnitTestProvider);
             }
         }
     }

@@ -219,7 +219,7 @@ namespace TechTalk.SpecRun.SpecFlowPlugin.Generator
             // document order.
             var exampleNo = (int)generationContext.CustomData[EXAMPLE_COUNT_KEY];
             generationContext.CustomData[EXAMPLE_COUNT_KEY] = exampleNo + 1;
-            var testPosition = (Location)null;
+            Location testPosition = null;
 
             var scenarioOutline = generationContext.Feature.ScenarioDefinitions.OfType<ScenarioOutline>().FirstOrDefault(s => s.Name.Equals(scenarioTitle));
             if (scenarioOutline != null)

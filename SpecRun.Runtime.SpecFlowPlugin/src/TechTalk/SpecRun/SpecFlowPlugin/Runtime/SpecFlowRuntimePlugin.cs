@@ -24,8 +24,6 @@ namespace TechTalk.SpecRun.SpecFlowPlugin.Runtime
             }
             _unitTestProviderConfiguration = unitTestProviderConfiguration;
 
-            var connector = new SpecFlowRunnerConnector();
-
             runtimePluginEvents.RegisterGlobalDependencies += RegisterGlobalDependencies;
             runtimePluginEvents.CustomizeGlobalDependencies += CustomizeGlobalDependencies;
             runtimePluginEvents.CustomizeTestThreadDependencies += CustomizeTestThreadDependencies;
@@ -39,7 +37,7 @@ namespace TechTalk.SpecRun.SpecFlowPlugin.Runtime
 
             foreach (string unitTestProvider in SupportedAdditionalUnitTestProviders.List)
             {
-                container.RegisterTypeAs<SpecRunRuntimeProvider, IUnitTestRuntimeProvider>("SpecRun+" + unitTestProvider);
+                container.RegisterTypeAs<SpecRunRuntimeProvider, IUnitTestRuntimeProvider>(SpecRunUnitTestProviderName + "+" + unitTestProvider);
             }
         }
 
